@@ -1150,6 +1150,23 @@ namespace WelraRex
 
         private void OnDisplay(object sender, EventArgs e)
         {
+            try
+            {
+                MenuItem item = sender as MenuItem;
+                foreach (DisplayDeviceInfo info in this.m_dpList)
+                {
+                    if (info.DeviceNameAlias == item.Text)
+                    {
+                        this.RemoteDPDeviceName = info.DeviceName;
+                        this.m_vmkClientTcp.TcpHidClient.SendRemoteDisplaysRequest(this.RemoteDPDeviceName);
+                        break;
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                DbgTrace.TraceError("Exception in OnDisplay, err={0}", new object[] { exception.Message });
+            }
         }
 
         private void OnIPAddrTextChanged(object sender, EventArgs e)
@@ -1158,6 +1175,15 @@ namespace WelraRex
 
         private void OnLanguage(object sender, EventArgs e)
         {
+            try
+            {
+                this.m_strLanguage = (sender as MenuItem).Text;
+                this.m_vmkClientTcp.TcpHidClient.SendLanguagesRequest(this.Language);
+            }
+            catch (Exception exception)
+            {
+                DbgTrace.TraceError("Exception in OnLanguage, err={0}", new object[] { exception.Message });
+            }
         }
 
         private void OnLoaded(object sender, EventArgs e)

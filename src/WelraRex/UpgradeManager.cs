@@ -64,7 +64,7 @@ namespace WelraRex
             {
                 // Start process and exit
                 Process process = new Process();
-                process.StartInfo.FileName = UpgradeFile;
+                process.StartInfo.FileName = ApplicationDir + "\\" + UpgradeFile;
                 process.StartInfo.WorkingDirectory = ApplicationDir;
                 process.EnableRaisingEvents = true; 
 
