@@ -172,6 +172,7 @@ namespace WelraRex
 						dev.Port = newDev.Port;
 						dev.User = newDev.User;
 					}
+					dev.Password = newDev.Password;
 				}
 				if (bNeedSave) {
 					SaveDeviceList();
