@@ -9,7 +9,7 @@ namespace CSClient
 	{
 		static void Main(string[] args)
 		{
-			Console.WriteLine("CSClient: peer={0} port={1} token={2} protocol={3} loglevel={4}", args);
+			Console.WriteLine("CSClient: " + string.Join(" ", args));
 			Thread.Sleep(Timeout.Infinite);
 		}
 	}

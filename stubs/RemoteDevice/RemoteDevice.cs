@@ -65,7 +65,8 @@ namespace RemoteDevice
 		{
 			while (true) {
 				IPEndPoint from = null;
-				onLine(from, Encoding.UTF8.GetString(udp.Receive(ref from)));
+				string line = Encoding.UTF8.GetString(udp.Receive(ref from));
+				onLine(from, line);
 			}
 		}
 
