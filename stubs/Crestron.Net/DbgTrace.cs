@@ -73,7 +73,9 @@ namespace Crestron.Net.Utils
 						return;
 					}
 					string text = (args == null || args.Length == 0) ? format : string.Format(format, args);
-					File.AppendAllText(ms_strLogFilePath, string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2} {3}{4}", DateTime.Now, ++ms_iLogEntryCount, strKind, text, Environment.NewLine));
+					using (StreamWriter log = new StreamWriter(new FileStream(ms_strLogFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))) {
+						log.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2} {3}", DateTime.Now, ++ms_iLogEntryCount, strKind, text);
+					}
 				}
 			}
 			catch (Exception) {
