@@ -1,0 +1,74 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace WelraRex.Tests
+{
+	public class UpgradeTests
+	{
+		/// <summary>A local upgrade web server serving version.xml and setup.exe (a copy of the CSClient stand-in).</summary>
+		static Child Serve(string version, out string url)
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "welrarex-upgrade-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "version.xml"), "[Current]\r\nversion=" + version + "\r\nfile=setup.exe\r\n");
+			File.Copy(Path.Combine(TestApp.Bin, "CSClient.exe"), Path.Combine(dir, "setup.exe"));
+			Child server = new Child("python3", "-u -m http.server 0 --bind 127.0.0.1", dir);
+			url = "http://127.0.0.1:" + Regex.Match(server.WaitFor("Serving HTTP"), "port (\\d+)").Groups[1].Value;
+			return server;
+		}
+
+		static void Bypass(string dataDir, string url)
+		{
+			File.WriteAllText(Path.Combine(dataDir, "UpgradeBypass.ini"), "[BYPASS]\r\nURL=" + url + "\r\n");
+		}
+
+		[Fact]
+		public void NewerVersionIsDownloadedAndAnnounced()
+		{
+			string url;
+			using (Child server = Serve("2099.1.0.1", out url))
+			using (TestApp app = new TestApp(dir => Bypass(dir, url))) {
+				TestApp.WaitUntil(() => app.Field<NotifyIcon>("UpgradeNotifyIcon") != null);
+				Assert.Equal("An WelraRex update is available.", app.Field<NotifyIcon>("UpgradeNotifyIcon").BalloonTipTitle);
+				Assert.True(File.Exists(Path.Combine(app.DataDir, "Upgrade", "setup.exe")));
+			}
+		}
+
+		[Fact]
+		public void SameVersionDownloadsNothingMore()
+		{
+			string url;
+			using (Child server = Serve("2025.1.0.34", out url))
+			using (TestApp app = new TestApp(dir => Bypass(dir, url))) {
+				server.WaitFor("GET /version.xml");
+				Thread.Sleep(4000);
+				Assert.DoesNotContain(server.Lines, l => l.Contains("setup.exe"));
+				Assert.Null(app.Field<NotifyIcon>("UpgradeNotifyIcon"));
+			}
+		}
+
+		[Fact]
+		public void ConfirmingTheBalloonStartsSetupAndEndsTheProgram()
+		{
+			string url;
+			using (Child server = Serve("2099.1.0.1", out url)) {
+				Bypass(TestApp.NewDataDir(), url);
+				using (Child program = new Child("mono", "WelraRex.exe")) {  // the program itself, started from its folder
+					server.WaitFor("GET /setup.exe");
+					Thread.Sleep(4000);  // the balloon shows two seconds after the download
+					string[] size = TestApp.Run("xdotool", "getdisplaygeometry").Split(' ');
+					TestApp.Run("xdotool", string.Format("mousemove {0} {1} click 1", int.Parse(size[0]) - 100, int.Parse(size[1]) - 40));
+					TestApp.Run("timeout", "20 xdotool search --sync --name \"Upgrade information\" windowactivate --sync key Return");
+					program.WaitFor("CSClient: ");  // setup.exe, a copy of the CSClient stand-in, prints its (no) arguments
+					Assert.True(program.HasExited(15000));
+					TestApp.Run("pkill", "-f Upgrade.setup.exe");
+				}
+			}
+		}
+	}
+}
