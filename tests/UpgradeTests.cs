@@ -27,6 +27,18 @@ namespace WelraRex.Tests
 			File.WriteAllText(Path.Combine(dataDir, "UpgradeBypass.ini"), "[BYPASS]\r\nURL=" + url + "\r\n");
 		}
 
+		[Theory]
+		[InlineData("[Current]\r\nversion=2025.1.0.34\r\n", false)]  // the program's own version
+		[InlineData("[Other]\r\nversion=2025.1.0.34\r\n", true)]     // no such section: the default, no version
+		[InlineData("[Current]\r\nfile=setup.exe\r\n", true)]        // no such key
+		public void VersionFileDecidesWhetherAnUpdateIsNeeded(string versionXml, bool needed)
+		{
+			string upgradeDir = Path.Combine(TestApp.NewDataDir(), "Upgrade");
+			Directory.CreateDirectory(upgradeDir);
+			File.WriteAllText(Path.Combine(upgradeDir, "version.xml"), versionXml);
+			Assert.Equal(needed, new UpgradeManager().NeedUpdate());
+		}
+
 		[Fact]
 		public void NewerVersionIsDownloadedAndAnnounced()
 		{
