@@ -149,11 +149,12 @@ namespace WelraRex.Tests
 				app.ConnectAndStream(alias: "Room");
 				app.UI(() => app.MenuItem("Display", "Right").PerformClick());
 				device.WaitFor("tcp: RemoteDisplaysRequest DISPLAY2");
-				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize) == new Size(900, 720), 30000, () => "A " + app.UI(() => app.Form.ClientSize));  // 1280x1024 in 1280x720
+				Func<string> size = () => "client size " + app.UI(() => app.Form.ClientSize);
+				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize) == new Size(900, 720), 30000, size);  // 1280x1024 in 1280x720
 				app.WindowManager("-b add,maximized_vert,maximized_horz");
-				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize.Width) > 900, 30000, () => "B " + app.UI(() => app.Form.ClientSize));
+				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize.Width) > 900, 30000, size);
 				app.WindowManager("-b remove,maximized_vert,maximized_horz");
-				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize) == new Size(900, 720), 30000, () => "C " + app.UI(() => app.Form.ClientSize + " " + app.Form.WindowState + " " + app.Form.LastWindowState));
+				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize) == new Size(900, 720), 30000, size);
 				app.UI(() => app.MenuItem("Language", "de-DE").PerformClick());
 				device.WaitFor("tcp: LanguagesRequest de-DE");
 				TestApp.WaitUntil(() => app.Log("Room").Contains("Received languages response, Current lang = de-DE"));

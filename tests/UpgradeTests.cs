@@ -27,6 +27,16 @@ namespace WelraRex.Tests
 			File.WriteAllText(Path.Combine(dataDir, "UpgradeBypass.ini"), "[BYPASS]\r\nURL=" + url + "\r\n");
 		}
 
+		/// <summary>Clicks the upgrade balloon, then confirms with OK (Return) the upgrade that it asks about.</summary>
+		static void ClickBalloonAndConfirm()
+		{
+			string balloon = TestApp.Run("timeout", "20 xdotool search --sync --onlyvisible --name \"Click here to start upgrading.\"");
+			TestApp.Run("xdotool", "mousemove --window " + balloon.Split('\n')[0] + " 20 20 click 1");
+			string dialog = TestApp.Run("timeout", "20 xdotool search --sync --onlyvisible --name \"Upgrade information\"");
+			Assert.NotEqual("", dialog);
+			TestApp.Run("xdotool", "windowactivate --sync " + dialog.Split('\n')[0] + " key Return");
+		}
+
 		[Theory]
 		[InlineData("[Current]\r\nversion=2025.1.0.34\r\n", false)]  // the program's own version
 		[InlineData("[Other]\r\nversion=2025.1.0.34\r\n", true)]     // no such section: the default, no version
@@ -37,18 +47,6 @@ namespace WelraRex.Tests
 			Directory.CreateDirectory(upgradeDir);
 			File.WriteAllText(Path.Combine(upgradeDir, "version.xml"), versionXml);
 			Assert.Equal(needed, new UpgradeManager().NeedUpdate());
-		}
-
-		[Fact]
-		public void NewerVersionIsDownloadedAndAnnounced()
-		{
-			string url;
-			using (Child server = Serve("2099.1.0.1", out url))
-			using (TestApp app = new TestApp(dir => Bypass(dir, url))) {
-				TestApp.WaitUntil(() => app.Field<NotifyIcon>("UpgradeNotifyIcon") != null);
-				Assert.Equal("An WelraRex update is available.", app.Field<NotifyIcon>("UpgradeNotifyIcon").BalloonTipTitle);
-				Assert.True(File.Exists(Path.Combine(app.DataDir, "Upgrade", "setup.exe")));
-			}
 		}
 
 		[Fact]
@@ -65,17 +63,17 @@ namespace WelraRex.Tests
 		}
 
 		[Fact]
-		public void ConfirmingTheBalloonStartsSetupAndEndsTheProgram()
+		public void NewerVersionIsAnnouncedAndConfirmingItStartsSetupAndEndsTheProgram()
 		{
-			string url;
+			string url, dataDir = TestApp.NewDataDir();
 			using (Child server = Serve("2099.1.0.1", out url)) {
-				Bypass(TestApp.NewDataDir(), url);
-				using (Child program = new Child("mono", "WelraRex.exe")) {  // the program itself, started from its folder
+				Bypass(dataDir, url);
+				// the program itself, started from its folder: confirming the upgrade ends it
+				using (Child program = new Child("mono", "WelraRex.exe")) {
 					server.WaitFor("GET /setup.exe");
-					Thread.Sleep(4000);  // the balloon shows two seconds after the download
-					string[] size = TestApp.Run("xdotool", "getdisplaygeometry").Split(' ');
-					TestApp.Run("xdotool", string.Format("mousemove {0} {1} click 1", int.Parse(size[0]) - 100, int.Parse(size[1]) - 40));
-					TestApp.Run("timeout", "20 xdotool search --sync --name \"Upgrade information\" windowactivate --sync key Return");
+					Assert.DoesNotContain(program.Lines, l => l.Contains("CSClient: "));
+					ClickBalloonAndConfirm();
+					Assert.True(File.Exists(Path.Combine(dataDir, "Upgrade", "setup.exe")));
 					program.WaitFor("CSClient: ");  // setup.exe, a copy of the CSClient stand-in, prints its (no) arguments
 					Assert.True(program.HasExited(15000));
 					TestApp.Run("pkill", "-f Upgrade.setup.exe");
