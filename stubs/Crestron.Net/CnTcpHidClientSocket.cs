@@ -105,11 +105,12 @@ namespace Crestron.Net.Socket
 			while (!IsDisposed) {
 				TcpClient client = new TcpClient();
 				m_client = client;
+				string address = m_strResolvedIp ?? url;
 				try {
-					client.Connect(m_strResolvedIp ?? url, port);
+					client.Connect(address, port);
 				}
 				catch (Exception e) {
-					DbgTrace.TraceInformation("CnTcpHidClientSocket: connect to {0} failed, err={1}", m_strResolvedIp ?? url, e.Message);
+					DbgTrace.TraceInformation("CnTcpHidClientSocket: connect to {0} failed, err={1}", address, e.Message);
 					client.Close();
 					RaiseSocketEvent(SocketEventType.ConnectionFailed, url);
 					m_disposed.WaitOne(RetryDelayMs);
