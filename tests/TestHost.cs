@@ -26,8 +26,9 @@ namespace WelraRex.Tests
 			m_proc = new Process { StartInfo = new ProcessStartInfo(file, args) {
 				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
 				WorkingDirectory = workDir ?? AppDomain.CurrentDomain.BaseDirectory } };
-			m_proc.OutputDataReceived += (s, e) => { lock (m_lines) { if (e.Data != null) m_lines.Add(e.Data); } };
-			m_proc.ErrorDataReceived += (s, e) => { lock (m_lines) { if (e.Data != null) m_lines.Add(e.Data); } };
+			DataReceivedEventHandler keep = (s, e) => { lock (m_lines) { if (e.Data != null) m_lines.Add(e.Data); } };
+			m_proc.OutputDataReceived += keep;
+			m_proc.ErrorDataReceived += keep;
 			m_proc.Start();
 			m_proc.BeginOutputReadLine();
 			m_proc.BeginErrorReadLine();
