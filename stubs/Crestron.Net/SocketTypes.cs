@@ -1,4 +1,4 @@
-// Stand-in for the maker's Crestron.Net.Socket types and its wire format (shared/design.md):
+// Stand-in for the maker's Crestron.Net.Socket types and its wire format:
 // one message is one line of text, the message name, then its fields, separated by tabs.
 using System;
 using System.Collections.Generic;
