@@ -129,15 +129,19 @@ namespace WelraRex.Tests
 		{
 			Child device = Child.Device();
 			using (TestApp app = new TestApp()) {
-				app.ConnectAndStream();
+				app.ConnectAndStream(alias: "Room");
 				var streaming = app.Streaming;
 				device.Dispose();
 				TestApp.WaitUntil(() => app.Message == VMKClientDef.Msg_Connecting);
 				Assert.True(streaming.WaitForExit(10000));
+				TestApp.WaitUntil(() => app.Log("Room").Contains("CnTcpHidClientSocket: connect to 127.0.0.1 failed"));
 				using (device = Child.Device()) {
 					device.WaitFor("tcp: AuthenticateRequest Administrator secret");
 					TestApp.WaitUntil(() => app.Streaming != null && app.Message == null, 40000);
 				}
+				// the device's online broadcast is taken as such, not by the next retry alone
+				TestApp.WaitUntil(() => app.Log("Room").Contains("Received online broadcat = 127.0.0.1, current connect status=False"));
+				Assert.DoesNotContain("Exception on AutoDiscoveryService", app.Log("Room"));
 			}
 		}
 

@@ -111,7 +111,7 @@ namespace Crestron.Net.Socket
 				}
 				catch (Exception e) {
 					DbgTrace.TraceInformation("CnTcpHidClientSocket: connect to {0} failed, err={1}", address, e.Message);
-					client.Close();
+					client.Client?.Close();  // the socket only: Client stays and answers Connected = false
 					RaiseSocketEvent(SocketEventType.ConnectionFailed, url);
 					m_disposed.WaitOne(RetryDelayMs);
 					continue;
