@@ -172,7 +172,7 @@ namespace WelraRex
 		/// <param name="url">Root URL of the file</param>
 		/// <param name="filename">File to download</param>
 		/// <param name="localLocation">Location on the local machine to save the file</param>
-		/// <returns>false; the outcome is reported through the completion handler</returns>
+		/// <returns>true if the download started; the outcome is reported through the completion handler</returns>
 		public bool HttpDownload(string url, string filename, string localLocation, AsyncCompletedEventHandler AsyncCompletedHandler, DownloadProgressChangedEventHandler DownloadProgressChangedEvent)
 		{
 			bool bOk = false;
@@ -181,6 +181,10 @@ namespace WelraRex
 				DbgTrace.TraceAlways("Call HttpDownload " + url + " file " + filename);
 				string fileToDownload = url + "/" + filename;
 				m_FileName = filename;
+				if (client != null)
+				{
+					client.Dispose();
+				}
 				client = new WebClient();
 
 				if (m_ProxyUser == string.Empty && m_ProxyPassword == string.Empty && m_ProxyDomain == string.Empty)
@@ -217,8 +221,9 @@ namespace WelraRex
 				{
 					client.DownloadProgressChanged += DownloadProgressChangedEvent;
 				}
+				client.DownloadProgressChanged += DownloadProgressChanged;
 				client.DownloadFileAsync(uri, localLocation);
-				bOk = false;
+				bOk = true;
 			}
 			catch (WebException ex)
 			{
@@ -246,12 +251,13 @@ namespace WelraRex
 		public bool HttpSyncDownload(string url, string filename, string localLocation)
 		{
 			bool bOk = false;
+			WebClient webClient = null;
 			try
 			{
 				DbgTrace.TraceAlways("Call HttpDownload " + url + " file " + filename);
 				string fileToDownload = url + "/" + filename;
 				m_FileName = filename;
-				WebClient webClient = new WebClient();
+				webClient = new WebClient();
 
 				if (m_ProxyUser == string.Empty && m_ProxyPassword == string.Empty && m_ProxyDomain == string.Empty)
 				{
@@ -292,6 +298,13 @@ namespace WelraRex
 			catch (UriFormatException ex)
 			{
 				DbgTrace.TraceError(ex.Message);
+			}
+			finally
+			{
+				if (webClient != null)
+				{
+					webClient.Dispose();
+				}
 			}
 
 			return bOk;

@@ -70,6 +70,8 @@ namespace WelraRex.Tests
 				Bypass(dataDir, url);
 				// the program itself, started from its folder: confirming the upgrade ends it
 				using (Child program = new Child("mono", "WelraRex.exe")) {
+					// announced also while the window is not the active one
+					TestApp.Run("timeout", "20 xdotool search --sync --onlyvisible --name \"^Crestron Remote$\" windowminimize");
 					server.WaitFor("GET /setup.exe");
 					Assert.DoesNotContain(program.Lines, l => l.Contains("CSClient: "));
 					ClickBalloonAndConfirm();

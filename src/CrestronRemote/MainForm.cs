@@ -1014,7 +1014,7 @@ namespace WelraRex
             {
                 if (this.updateSoftwareDelegate != null)
                 {
-                    Form.ActiveForm.Invoke(new UpdateDelegate(this.SetupUpgradeNotification));
+                    base.Invoke(new UpdateDelegate(this.SetupUpgradeNotification));
                 }
             }
             catch (Exception exception)
@@ -1460,7 +1460,7 @@ namespace WelraRex
         {
             if (this.updateSoftwareDelegate != null)
             {
-                Form.ActiveForm.Invoke(this.updateSoftwareDelegate);
+                base.Invoke(this.updateSoftwareDelegate);
             }
             else
             {

@@ -34,7 +34,7 @@ namespace WelraRex
             this.UpgradeFile = "setup.exe";
             this.VersionFile = "version.xml";
             this.ByPassLocationFile = "UpgradeBypass.ini"; //Default
-            this.UpgradeServerURL = "http://httpupdate.example/devices/RemoteClient"; //Default
+            this.UpgradeServerURL = "https://httpupdate.example/devices/RemoteClient"; //Default
 
             this.ApplicationDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var returnUrl = new System.Text.StringBuilder(255);
@@ -136,8 +136,7 @@ namespace WelraRex
             }
 
 
-            bool ret = false;
-            this._DownloaderClient.HttpDownload(this.UpgradeServerURL, this.UpgradeFile, ApplicationDir + "\\" + UpgradeFile, this.DownloadFileCompleted,null);
+            bool ret = this._DownloaderClient.HttpDownload(this.UpgradeServerURL, this.UpgradeFile, ApplicationDir + "\\" + UpgradeFile, this.DownloadFileCompleted,null);
             return ret;
         }
 
