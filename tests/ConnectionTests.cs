@@ -154,15 +154,19 @@ namespace WelraRex.Tests
 				app.UI(() => app.MenuItem("Display", "Right").PerformClick());
 				device.WaitFor("tcp: RemoteDisplaysRequest DISPLAY2");
 				Func<string> size = () => "client size " + app.UI(() => app.Form.ClientSize);
-				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize) == new Size(900, 720), 30000, size);  // 1280x1024 in 1280x720
+				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize) == new Size(1000, 800), 30000, size);  // 1280x1024 in 1280x800
 				app.WindowManager("-b add,maximized_vert,maximized_horz");
-				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize.Width) > 900, 30000, size);
+				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize.Width) > 1000, 30000, size);
 				app.WindowManager("-b remove,maximized_vert,maximized_horz");
-				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize) == new Size(900, 720), 30000, size);
+				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize) == new Size(1000, 800), 30000, size);
+				// back to the first display: its size again, not one fitted into the last display's
+				app.UI(() => app.MenuItem("Display", "Left").PerformClick());
+				device.WaitFor("tcp: RemoteDisplaysRequest DISPLAY1");
+				TestApp.WaitUntil(() => app.UI(() => app.Form.ClientSize) == new Size(1280, 720), 30000, size);
 				app.UI(() => app.MenuItem("Language", "de-DE").PerformClick());
 				device.WaitFor("tcp: LanguagesRequest de-DE");
 				TestApp.WaitUntil(() => app.Log("Room").Contains("Received languages response, Current lang = de-DE"));
-				TestApp.WaitUntil(() => device.Lines.Count(l => l.StartsWith("tcp: RemoteCmdsRequest")) == 3, 30000, () => string.Join("\n", device.Lines));  // the menus are built again
+				TestApp.WaitUntil(() => device.Lines.Count(l => l.StartsWith("tcp: RemoteCmdsRequest")) == 4, 30000, () => string.Join("\n", device.Lines));  // the menus are built again
 				Assert.Equal("en-US", app.MenuItem("Language", "en-US").Text);
 			}
 		}

@@ -977,6 +977,8 @@ namespace WelraRex
 
         private void AdjustDefaultClientArea(int iDeviceWidth, int iDeviceHeight)
         {
+            this.m_iDefaultClientAreaW = 0x500;
+            this.m_iDefaultClientAreaH = 800;
             double num = ((double)iDeviceWidth) / ((double)iDeviceHeight);
             double num2 = ((double)this.m_iDefaultClientAreaW) / ((double)this.m_iDefaultClientAreaH);
             if (num > num2)
