@@ -334,11 +334,11 @@ namespace WelraRex
                 }
                 else
                 {
-                    this.SetLogFilePath(this.AliasCombo.Text);
                     if (string.IsNullOrEmpty(this.AliasCombo.Text))
                     {
                         this.AliasCombo.Text = this.IPAddr.Text;
                     }
+                    this.SetLogFilePath(this.AliasCombo.Text);
                     this.m_deviceList.SetSelDeviceProps(this.AliasCombo.Text, this.IPAddr.Text, Convert.ToInt32(this.Port.Text), this.UserID.Text, this.Password.Text);
                     this.ShowConnectionControls(false);
                     this.DoShowStatusMessage(true, "Connecting... Please wait...", System.Drawing.ContentAlignment.MiddleCenter, true, false);
@@ -354,6 +354,10 @@ namespace WelraRex
 
         private void CreatePopupMenu(int x, int y)
         {
+            if (this.m_popupMenu != null)
+            {
+                this.m_popupMenu.Dispose();
+            }
             this.m_popupMenu = new ContextMenu();
             MenuItem item = new MenuItem("About", new EventHandler(this.OnAbout));
             this.m_popupMenu.MenuItems.Add(item);
@@ -455,9 +459,13 @@ namespace WelraRex
                         }
                         Thread.Sleep(250);
                     }
-                    if (this.m_streamingProc != null)
+                    Process streamingProc = this.m_streamingProc;
+                    if (streamingProc != null)
                     {
-                        this.m_streamingProc.Kill();
+                        if (!streamingProc.HasExited)
+                        {
+                            streamingProc.Kill();
+                        }
                         this.m_streamingProc = null;
                         this.m_hWndStreaming = IntPtr.Zero;
                     }
@@ -474,6 +482,7 @@ namespace WelraRex
         {
             if (this.m_streamingProc == null)
             {
+                bool flag = false;
                 try
                 {
                     this.m_streamingProc = new Process();
@@ -492,7 +501,7 @@ namespace WelraRex
                     this.m_streamingProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     this.m_streamingProc.EnableRaisingEvents = true;
                     this.m_streamingProc.Exited += new EventHandler(this.OnStreamingClientExited);
-                    bool flag = this.m_streamingProc.Start();
+                    flag = this.m_streamingProc.Start();
                     DbgTrace.TraceAlways("Start streaming client = {0}, peerIP={1}, iPort={2}, result={3}", new object[] { this.m_streamingProc.StartInfo.FileName, this.m_deviceList.SelectedAddress, iPort, flag });
                     if (flag)
                     {
@@ -517,6 +526,10 @@ namespace WelraRex
                 catch (Exception exception)
                 {
                     DbgTrace.TraceError("Exception in StartWin32Wnd, err={0}", new object[] { exception.Message });
+                }
+                if (!flag)
+                {
+                    this.m_streamingProc = null;
                 }
             }
         }
