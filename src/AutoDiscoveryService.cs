@@ -79,19 +79,21 @@ namespace WelraRex
 					if ((args.Flag & 0x8000) == 0x8000) {
 						if (args.HostName == m_mainForm.DeviceList.SelDevice.Address || args.IpAddr.ToString() == m_mainForm.DeviceList.SelDevice.Address) {
 							if (m_mainForm.WmkClientTcp.TcpHidClient != null) {
-								m_mainForm.WmkClientTcp.TcpHidClient.SetIpResolvedByAutoDiscovery(args.IpAddr.ToString());
-								m_strAutodiscoveredIp = args.IpAddr.ToString();
 								DbgTrace.TraceInformation("Received online broadcat = {0}, current connect status={1}", args.IpAddr, m_mainForm.WmkClientTcp.TcpHidClient.Client.Connected);
 								if (!m_mainForm.WmkClientTcp.TcpHidClient.Client.Connected) {
 									m_mainForm.WmkClientTcp.DisploseTcpHidClient();
 									m_mainForm.WmkClientTcp.Initialize(m_mainForm.DeviceList.SelDevice.Port, m_mainForm.DeviceList.SelDevice.Address);
 								}
+								m_mainForm.WmkClientTcp.TcpHidClient.SetIpResolvedByAutoDiscovery(args.IpAddr.ToString());
+								m_strAutodiscoveredIp = args.IpAddr.ToString();
 							}
 						}
 					}
 					else 
 					if (m_mainForm.DeviceList.SelDevice.Address == args.HostName) {
-						m_mainForm.WmkClientTcp.TcpHidClient.SetIpResolvedByAutoDiscovery(args.IpAddr.ToString());
+						if (m_mainForm.WmkClientTcp.TcpHidClient != null) {
+							m_mainForm.WmkClientTcp.TcpHidClient.SetIpResolvedByAutoDiscovery(args.IpAddr.ToString());
+						}
 						m_strAutodiscoveredIp = args.IpAddr.ToString();
 						DbgTrace.TraceInformation("Resolved host name to addr = {0}", args.IpAddr);
 					}

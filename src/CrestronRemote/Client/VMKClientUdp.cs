@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Timers;
 using Crestron.Net.Socket;
+using Crestron.Net.Utils;
 
 namespace WelraRex
 {
@@ -48,8 +49,10 @@ namespace WelraRex
                     m_udpVMKClient.Initialize(strUrl, iPort);
                 }
             }
-            catch(Exception)
+            catch(Exception ex)
             {
+                DbgTrace.TraceError("Exception in VMKClientUdp::Initialize, err={0}", ex.Message);
+                throw;
             }
         }
         
