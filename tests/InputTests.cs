@@ -64,10 +64,10 @@ namespace WelraRex.Tests
 				AboutForm about = app.Field<AboutForm>("m_aboutForm");
 				Assert.True(app.UI(() => about.Visible));
 				Point centred = app.UI(() => new Point(app.Form.Left + (app.Form.Width - about.Width) / 2, app.Form.Top + (app.Form.Height - about.Height) / 2));
-				Assert.Equal(centred, app.UI(() => about.Location));
+				TestApp.WaitUntil(() => app.UI(() => about.Location) == centred, 5000, () => "About is at " + app.UI(() => about.Location) + ", not " + centred);
 				app.UI(() => about.Close());
 				Assert.False(app.UI(() => about.Visible || about.IsDisposed));
-				app.X(new Point(300, -8), "click 3 sleep 1 mousemove_relative 15 10 click 1");  // the popup of the menu bar
+				app.X(new Point(300, -8), "click 3 search --sync --onlyvisible --name \"^Menu PopUp$\" mousemove_relative 15 10 click 1");  // the popup of the menu bar
 				TestApp.WaitUntil(() => app.UI(() => about.Visible));
 				Assert.Same(about, app.Field<AboutForm>("m_aboutForm"));
 			}
