@@ -38,7 +38,7 @@ namespace WelraRex
 			}
 		}
 
-		private void OnAutoDiscoveryQueryEvent(object arg1, AutoDiscoveryQueryEventArgs arg2)
+		private void OnAutoDiscoveryQueryEvent(object sender, AutoDiscoveryQueryEventArgs args)
 		{
 			try
 			{
@@ -50,16 +50,16 @@ namespace WelraRex
 			}
 		}
 
-		private void OnAutodiscoveryQueryResponseEvent(object arg1, AutoDiscoveryQueryResponseEventArgs arg2)
+		private void OnAutodiscoveryQueryResponseEvent(object sender, AutoDiscoveryQueryResponseEventArgs args)
 		{
 			try
 			{
-				DbgTrace.TraceInformation("OnAutodiscoveryQueryResponseEvent PacketType= " + arg2.PacketType.ToString());
+				DbgTrace.TraceInformation("OnAutodiscoveryQueryResponseEvent PacketType= " + args.PacketType.ToString());
 
-				switch (arg2.PacketType)
+				switch (args.PacketType)
 				{
 					case UdpCipPacketType.HostNameQueryResp:
-						OnHostNameQueryResponse(arg2);
+						OnHostNameQueryResponse(args);
 						break;
 				}
 			}
@@ -74,25 +74,25 @@ namespace WelraRex
 			try
 			{
 				DbgTrace.TraceInformation("OnHostNameQueryResponse");
-				if (m_mainForm.WmkClientTcp != null) {
+				if (m_mainForm.VMKClientTcp != null) {
 					string s = (string)args.CustParam;
 					if ((args.Flag & 0x8000) == 0x8000) {
 						if (args.HostName == m_mainForm.DeviceList.SelDevice.Address || args.IpAddr.ToString() == m_mainForm.DeviceList.SelDevice.Address) {
-							if (m_mainForm.WmkClientTcp.TcpHidClient != null) {
-								DbgTrace.TraceInformation("Received online broadcat = {0}, current connect status={1}", args.IpAddr, m_mainForm.WmkClientTcp.TcpHidClient.Client.Connected);
-								if (!m_mainForm.WmkClientTcp.TcpHidClient.Client.Connected) {
-									m_mainForm.WmkClientTcp.DisploseTcpHidClient();
-									m_mainForm.WmkClientTcp.Initialize(m_mainForm.DeviceList.SelDevice.Port, m_mainForm.DeviceList.SelDevice.Address);
+							if (m_mainForm.VMKClientTcp.TcpHidClient != null) {
+								DbgTrace.TraceInformation("Received online broadcat = {0}, current connect status={1}", args.IpAddr, m_mainForm.VMKClientTcp.TcpHidClient.Client.Connected);
+								if (!m_mainForm.VMKClientTcp.TcpHidClient.Client.Connected) {
+									m_mainForm.VMKClientTcp.DisposeTcpHidClient();
+									m_mainForm.VMKClientTcp.Initialize(m_mainForm.DeviceList.SelDevice.Port, m_mainForm.DeviceList.SelDevice.Address);
 								}
-								m_mainForm.WmkClientTcp.TcpHidClient.SetIpResolvedByAutoDiscovery(args.IpAddr.ToString());
+								m_mainForm.VMKClientTcp.TcpHidClient.SetIpResolvedByAutoDiscovery(args.IpAddr.ToString());
 								m_strAutodiscoveredIp = args.IpAddr.ToString();
 							}
 						}
 					}
 					else 
 					if (m_mainForm.DeviceList.SelDevice.Address == args.HostName) {
-						if (m_mainForm.WmkClientTcp.TcpHidClient != null) {
-							m_mainForm.WmkClientTcp.TcpHidClient.SetIpResolvedByAutoDiscovery(args.IpAddr.ToString());
+						if (m_mainForm.VMKClientTcp.TcpHidClient != null) {
+							m_mainForm.VMKClientTcp.TcpHidClient.SetIpResolvedByAutoDiscovery(args.IpAddr.ToString());
 						}
 						m_strAutodiscoveredIp = args.IpAddr.ToString();
 						DbgTrace.TraceInformation("Resolved host name to addr = {0}", args.IpAddr);

@@ -15,7 +15,7 @@ namespace WelraRex
 	{
 		#region PROPERTIES
 		List<Device> m_devices;
-		string m_strJasonPath = "";
+		string m_strJsonPath = "";
 		Device m_selDevice;
 		string m_strSelectedAddr = "", m_strSelectedAlias = "";
 		private object m_syncObj = new object();
@@ -45,7 +45,7 @@ namespace WelraRex
 				{
 					Directory.CreateDirectory(appData);
 				}
-				m_strJasonPath = appData + "\\DeviceList.json";
+				m_strJsonPath = appData + "\\DeviceList.json";
 				m_devices = new List<Device>();
 				LoadDeviceList();
 			}
@@ -63,15 +63,15 @@ namespace WelraRex
 			try
 			{
 				lock (m_syncObj) {
-					JObject targetJson = JObject.Parse(File.ReadAllText(m_strJasonPath));
-					foreach (var t_devicelist in targetJson)
+					JObject targetJson = JObject.Parse(File.ReadAllText(m_strJsonPath));
+					foreach (var entry in targetJson)
 					{
-						if (t_devicelist.Key == "Devices")
+						if (entry.Key == "Devices")
 						{
-							foreach (dynamic t_devices in t_devicelist.Value)
+							foreach (dynamic jsonDevice in entry.Value)
 							{
-								string strAlias = t_devices.AliasName;
-								string strAddr = t_devices.Address;
+								string strAlias = jsonDevice.AliasName;
+								string strAddr = jsonDevice.Address;
 								Device dev = new Device();
 								dev.Address = strAddr;
 								if (string.IsNullOrEmpty(strAlias))
@@ -79,26 +79,26 @@ namespace WelraRex
 									strAlias = strAddr;
 								}
 								dev.AliasName = strAlias;
-								string str = t_devices.Port;
-								if (string.IsNullOrEmpty(str))
+								string strPort = jsonDevice.Port;
+								if (string.IsNullOrEmpty(strPort))
 								{
 									dev.Port = GetRegistrySetting("CRPort", 49500);
 								}
 								else 
 								{
-									dev.Port = Convert.ToInt32(str);
+									dev.Port = Convert.ToInt32(strPort);
 								}
-								dev.User = t_devices.User;
+								dev.User = jsonDevice.User;
 								Devices.Add(dev);
 							}
 						}
-						else if (t_devicelist.Key == "SelectedAddress")
+						else if (entry.Key == "SelectedAddress")
 						{
-							m_strSelectedAddr = (string)t_devicelist.Value;
+							m_strSelectedAddr = (string)entry.Value;
 						}
-						else if (t_devicelist.Key == "SelectedAlias")
+						else if (entry.Key == "SelectedAlias")
 						{
-							m_strSelectedAlias = (string)t_devicelist.Value;
+							m_strSelectedAlias = (string)entry.Value;
 						}
 					}
 				}
@@ -127,7 +127,7 @@ namespace WelraRex
 			{
 				lock (m_syncObj) {
 					string json = JsonConvert.SerializeObject(this, Formatting.Indented);
-					File.WriteAllText(m_strJasonPath, json);
+					File.WriteAllText(m_strJsonPath, json);
 				}
 			}
 			catch (Exception e)

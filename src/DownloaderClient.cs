@@ -173,7 +173,7 @@ namespace WelraRex
 		/// <param name="filename">File to download</param>
 		/// <param name="localLocation">Location on the local machine to save the file</param>
 		/// <returns>true if the download started; the outcome is reported through the completion handler</returns>
-		public bool HttpDownload(string url, string filename, string localLocation, AsyncCompletedEventHandler AsyncCompletedHandler, DownloadProgressChangedEventHandler DownloadProgressChangedEvent)
+		public bool HttpDownload(string url, string filename, string localLocation, AsyncCompletedEventHandler asyncCompletedHandler, DownloadProgressChangedEventHandler downloadProgressChangedHandler)
 		{
 			bool bOk = false;
 			try
@@ -213,13 +213,13 @@ namespace WelraRex
 				Uri uri = new Uri(fileToDownload);
 
 				// respond to the streaming progress when content length is known
-				if (AsyncCompletedHandler != null)
+				if (asyncCompletedHandler != null)
 				{
-					client.DownloadFileCompleted += AsyncCompletedHandler;
+					client.DownloadFileCompleted += asyncCompletedHandler;
 				}
-				if (DownloadProgressChangedEvent != null)
+				if (downloadProgressChangedHandler != null)
 				{
-					client.DownloadProgressChanged += DownloadProgressChangedEvent;
+					client.DownloadProgressChanged += downloadProgressChangedHandler;
 				}
 				client.DownloadProgressChanged += DownloadProgressChanged;
 				client.DownloadFileAsync(uri, localLocation);

@@ -15,14 +15,14 @@ namespace WelraRex
         internal CnTcpHidClientSocket TcpHidClient { get { return m_tcpHidClient; } }
 
 
-        bool m_seureMode = true;
+        bool m_secureMode = true;
         string m_strToken = "";
         int m_iStreamingPort = 0;
-        NetworkProtocol m_iProtocol = NetworkProtocol.HID;
+        NetworkProtocol m_protocol = NetworkProtocol.HID;
 
         private int m_iAutodiscoveryCount = 1;
 
-        internal NetworkProtocol Protocol { get { return m_iProtocol; } }
+        internal NetworkProtocol Protocol { get { return m_protocol; } }
         public VMKClientTcp(MainForm mainForm)
         {
             m_mainForm = mainForm;
@@ -36,11 +36,11 @@ namespace WelraRex
         }
         public override void Dispose()
         {
-            DisploseTcpHidClient();
+            DisposeTcpHidClient();
             base.Dispose();
         }
 
-        internal void DisploseTcpHidClient()
+        internal void DisposeTcpHidClient()
         {
             try
             {
@@ -64,7 +64,7 @@ namespace WelraRex
                 m_mainForm.AutoDiscoveryService.AutoDiscoveredIp = null;
 
 
-                if (m_seureMode)
+                if (m_secureMode)
                 {
                     m_tcpHidClient = new CnTcpHidClientSocket(true);
                 }
@@ -134,7 +134,7 @@ namespace WelraRex
                     }
                     else if (m_iAutodiscoveryCount>2)
                     {
-                        DisploseTcpHidClient();
+                        DisposeTcpHidClient();
                         m_mainForm.ShowStatusMessage(true, VMKClientDef.Msg_InvalidHostname, ContentAlignment.BottomCenter, false, true);
                         m_mainForm.ShowConnectionControls(true);
                         return;
@@ -164,15 +164,15 @@ namespace WelraRex
 
                 if (String.IsNullOrEmpty(args.Token) || (args.Port == 0))
                 {
-                    DisploseTcpHidClient();
-                    m_mainForm.ShowStatusMessage(true, VMKClientDef.Msg_InvalidateCredential, ContentAlignment.BottomCenter, false, true);
+                    DisposeTcpHidClient();
+                    m_mainForm.ShowStatusMessage(true, VMKClientDef.Msg_InvalidCredential, ContentAlignment.BottomCenter, false, true);
                     m_mainForm.ShowConnectionControls(true);
                 }
                 else
                 {
                     m_strToken = args.Token;
                     m_iStreamingPort = args.Port;
-                    m_iProtocol = args.Protocol;
+                    m_protocol = args.Protocol;
 
                     m_tcpHidClient.SendCapabilityRequest(m_mainForm.Version);
                     DbgTrace.TraceAlways("Send Capability Request, ver={0}", m_mainForm.Version);
@@ -244,7 +244,7 @@ namespace WelraRex
                 }
                 else
                 {
-                    m_mainForm.LaunchStreamingClient(m_strToken, m_iStreamingPort, m_iProtocol);
+                    m_mainForm.LaunchStreamingClient(m_strToken, m_iStreamingPort, m_protocol);
                 }
 
             }
@@ -259,7 +259,7 @@ namespace WelraRex
             {
                 DbgTrace.TraceAlways("Received Remote Cmds Response, count={0}", (args.CmdList != null) ? args.CmdList.Count : 0);
                 m_mainForm.SetCmdsList(args.CmdList);
-                m_mainForm.LaunchStreamingClient(m_strToken, m_iStreamingPort, m_iProtocol);
+                m_mainForm.LaunchStreamingClient(m_strToken, m_iStreamingPort, m_protocol);
             }
             catch (Exception ex)
             {

@@ -40,7 +40,7 @@ namespace WelraRex.Tests
 			using (Child device = Child.Device())
 			using (TestApp app = new TestApp()) {
 				app.Connect("127.0.0.1", password: "wrong");
-				TestApp.WaitUntil(() => app.Message == VMKClientDef.Msg_InvalidateCredential);
+				TestApp.WaitUntil(() => app.Message == VMKClientDef.Msg_InvalidCredential);
 				Assert.True(app.ConnectionControlsShown);
 				Assert.Null(app.Streaming);
 			}
@@ -51,7 +51,7 @@ namespace WelraRex.Tests
 		{
 			using (TestApp app = new TestApp()) {
 				app.Connect("");
-				Assert.Equal(VMKClientDef.Msg_InvalidateIPAddress, app.Message);
+				Assert.Equal(VMKClientDef.Msg_InvalidIPAddress, app.Message);
 				Assert.True(app.ConnectionControlsShown);
 			}
 		}

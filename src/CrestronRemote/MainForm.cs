@@ -26,14 +26,14 @@ namespace WelraRex
         private Button ConnectBtn;
         private Label Message;
         private MaskedTextBox Password;
-        private Label UserLabel2;
+        private Label UserHintLabel;
         private ProgressBar ConnectProgressBar;
         private Button Cancel;
         private Label Title_Crestron;
         private Label Title_Remote;
         private Label Title_Connection;
         private Label CopyRight;
-        private Label label2;
+        private Label TrademarkLabel;
         private MainMenu mainMenu1;
         private Button ClearHistory;
         private Label PortLabel;
@@ -104,8 +104,8 @@ namespace WelraRex
                 {
                     return;
                 }
-                ulong num = 2L;
-                if ((this.Capability & num) == 0L)
+                ulong remoteCmdMask = 2;
+                if ((this.Capability & remoteCmdMask) == 0)
                 {
                     return;
                 }
@@ -160,8 +160,8 @@ namespace WelraRex
                 {
                     return;
                 }
-                ulong num = 1L;
-                if ((this.Capability & num) == 0L)
+                ulong displayMask = 1;
+                if ((this.Capability & displayMask) == 0)
                 {
                     return;
                 }
@@ -188,7 +188,7 @@ namespace WelraRex
 
         internal void AddEntryToAliasCombo(string strAlias, string strPrevAlias)
         {
-            GenericDelegate9 method = new GenericDelegate9(this.DoAddEntryToIPAdressCombo);
+            GenericDelegate9 method = new GenericDelegate9(this.DoAddEntryToAliasCombo);
             base.Invoke(method, new object[] { strAlias, strPrevAlias });
         }
 
@@ -222,8 +222,8 @@ namespace WelraRex
                 {
                     return;
                 }
-                ulong num = 4L;
-                if ((this.Capability & num) == 0L)
+                ulong languageMask = 4;
+                if ((this.Capability & languageMask) == 0)
                 {
                     return;
                 }
@@ -409,7 +409,7 @@ namespace WelraRex
             base.Dispose(disposing);
         }
 
-        private void DoAddEntryToIPAdressCombo(string strAlias, string strPrevAlias)
+        private void DoAddEntryToAliasCombo(string strAlias, string strPrevAlias)
         {
             try
             {
@@ -427,7 +427,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in DoAddEntryToIPAdressCombo, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in DoAddEntryToAliasCombo, err={0}", new object[] { exception.Message });
             }
         }
 
@@ -482,7 +482,7 @@ namespace WelraRex
         {
             if (this.m_streamingProc == null)
             {
-                bool flag = false;
+                bool bStarted = false;
                 try
                 {
                     this.m_streamingProc = new Process();
@@ -501,9 +501,9 @@ namespace WelraRex
                     this.m_streamingProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     this.m_streamingProc.EnableRaisingEvents = true;
                     this.m_streamingProc.Exited += new EventHandler(this.OnStreamingClientExited);
-                    flag = this.m_streamingProc.Start();
-                    DbgTrace.TraceAlways("Start streaming client = {0}, peerIP={1}, iPort={2}, result={3}", new object[] { this.m_streamingProc.StartInfo.FileName, this.m_deviceList.SelectedAddress, iPort, flag });
-                    if (flag)
+                    bStarted = this.m_streamingProc.Start();
+                    DbgTrace.TraceAlways("Start streaming client = {0}, peerIP={1}, iPort={2}, result={3}", new object[] { this.m_streamingProc.StartInfo.FileName, this.m_deviceList.SelectedAddress, iPort, bStarted });
+                    if (bStarted)
                     {
                         this.ShowStatusMessage(false, null, System.Drawing.ContentAlignment.BottomCenter, false, false);
                         this.m_hWndStreaming = IntPtr.Zero;
@@ -527,7 +527,7 @@ namespace WelraRex
                 {
                     DbgTrace.TraceError("Exception in StartWin32Wnd, err={0}", new object[] { exception.Message });
                 }
-                if (!flag)
+                if (!bStarted)
                 {
                     this.m_streamingProc = null;
                 }
@@ -594,7 +594,7 @@ namespace WelraRex
                 this.PwdLabel.Show();
                 this.Password.Show();
                 this.ConnectBtn.Show();
-                this.UserLabel2.Show();
+                this.UserHintLabel.Show();
                 this.AliasCombo.Focus();
             }
             else
@@ -611,7 +611,7 @@ namespace WelraRex
                 this.PwdLabel.Hide();
                 this.Password.Hide();
                 this.ConnectBtn.Hide();
-                this.UserLabel2.Hide();
+                this.UserHintLabel.Hide();
             }
         }
 
@@ -669,13 +669,13 @@ namespace WelraRex
                 if (lpdwProcessId == ((int)lParam))
                 {
                     StringBuilder lpString = new StringBuilder(0x100);
-                    int windowText = PInvoke.GetWindowText(hWnd, lpString, 0x100);
-                    if (string.Compare(lpString.ToString(0, windowText), "CSClient", true) == 0)
+                    int iTextLength = PInvoke.GetWindowText(hWnd, lpString, 0x100);
+                    if (string.Compare(lpString.ToString(0, iTextLength), "CSClient", true) == 0)
                     {
                         this.m_hWndStreaming = hWnd;
-                        int num3 = PInvoke.SetParent(this.m_hWndStreaming, base.Handle);
-                        int num5 = PInvoke.SetWindowPos(this.m_hWndStreaming, IntPtr.Zero, 0, 0, base.ClientSize.Width, base.ClientSize.Height, 0x40);
-                        DbgTrace.TraceAlways("SetAsStreamingWndParent, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", new object[] { num3, this.m_hWndStreaming, lParam, base.ClientSize.Width, base.ClientSize.Height, num5 });
+                        int iSetParentResult = PInvoke.SetParent(this.m_hWndStreaming, base.Handle);
+                        int iResizeResult = PInvoke.SetWindowPos(this.m_hWndStreaming, IntPtr.Zero, 0, 0, base.ClientSize.Width, base.ClientSize.Height, 0x40);
+                        DbgTrace.TraceAlways("SetAsStreamingWndParent, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", new object[] { iSetParentResult, this.m_hWndStreaming, lParam, base.ClientSize.Width, base.ClientSize.Height, iResizeResult });
                         return false;
                     }
                 }
@@ -721,14 +721,14 @@ namespace WelraRex
             this.ConnectBtn = new Button();
             this.Message = new Label();
             this.Password = new MaskedTextBox();
-            this.UserLabel2 = new Label();
+            this.UserHintLabel = new Label();
             this.ConnectProgressBar = new ProgressBar();
             this.Cancel = new Button();
             this.Title_Crestron = new Label();
             this.Title_Remote = new Label();
             this.Title_Connection = new Label();
             this.CopyRight = new Label();
-            this.label2 = new Label();
+            this.TrademarkLabel = new Label();
             this.mainMenu1 = new MainMenu(this.components);
             this.ClearHistory = new Button();
             this.PortLabel = new Label();
@@ -795,14 +795,14 @@ namespace WelraRex
             this.Password.Size = new System.Drawing.Size(0x1b8, 0x22);
             this.Password.TabIndex = 4;
             this.Password.UseSystemPasswordChar = true;
-            this.UserLabel2.AutoSize = true;
-            this.UserLabel2.Font = new System.Drawing.Font("Segoe UI", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
-            this.UserLabel2.ForeColor = System.Drawing.Color.DimGray;
-            this.UserLabel2.Location = new System.Drawing.Point(0x175, 0x195);
-            this.UserLabel2.Name = "UserLabel2";
-            this.UserLabel2.Size = new System.Drawing.Size(0xc0, 0x13);
-            this.UserLabel2.TabIndex = 0x10;
-            this.UserLabel2.Text = "Domain\\User if domain joined";
+            this.UserHintLabel.AutoSize = true;
+            this.UserHintLabel.Font = new System.Drawing.Font("Segoe UI", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this.UserHintLabel.ForeColor = System.Drawing.Color.DimGray;
+            this.UserHintLabel.Location = new System.Drawing.Point(0x175, 0x195);
+            this.UserHintLabel.Name = "UserHintLabel";
+            this.UserHintLabel.Size = new System.Drawing.Size(0xc0, 0x13);
+            this.UserHintLabel.TabIndex = 0x10;
+            this.UserHintLabel.Text = "Domain\\User if domain joined";
             this.ConnectProgressBar.Location = new System.Drawing.Point(0x321, 0x26c);
             this.ConnectProgressBar.MarqueeAnimationSpeed = 50;
             this.ConnectProgressBar.Name = "ConnectProgressBar";
@@ -856,13 +856,13 @@ namespace WelraRex
             this.CopyRight.Size = new System.Drawing.Size(0x147, 0x20);
             this.CopyRight.TabIndex = 9;
             this.CopyRight.Text = "2016 Crestron Electronics, Inc";
-            this.label2.AutoSize = true;
-            this.label2.Font = new System.Drawing.Font("Segoe UI", 6.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
-            this.label2.Location = new System.Drawing.Point(0x1bf, 0x2f5);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(0x1e9, 15);
-            this.label2.TabIndex = 10;
-            this.label2.Text = "All brand names, product names and trademarks are the property of their respective owners";
+            this.TrademarkLabel.AutoSize = true;
+            this.TrademarkLabel.Font = new System.Drawing.Font("Segoe UI", 6.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this.TrademarkLabel.Location = new System.Drawing.Point(0x1bf, 0x2f5);
+            this.TrademarkLabel.Name = "TrademarkLabel";
+            this.TrademarkLabel.Size = new System.Drawing.Size(0x1e9, 15);
+            this.TrademarkLabel.TabIndex = 10;
+            this.TrademarkLabel.Text = "All brand names, product names and trademarks are the property of their respective owners";
             this.ClearHistory.BackColor = System.Drawing.Color.WhiteSmoke;
             this.ClearHistory.FlatAppearance.BorderColor = System.Drawing.Color.White;
             this.ClearHistory.FlatStyle = FlatStyle.Flat;
@@ -917,14 +917,14 @@ namespace WelraRex
             base.Controls.Add(this.AliasLabel);
             base.Controls.Add(this.PortLabel);
             base.Controls.Add(this.ClearHistory);
-            base.Controls.Add(this.label2);
+            base.Controls.Add(this.TrademarkLabel);
             base.Controls.Add(this.CopyRight);
             base.Controls.Add(this.Title_Connection);
             base.Controls.Add(this.Title_Remote);
             base.Controls.Add(this.Title_Crestron);
             base.Controls.Add(this.Cancel);
             base.Controls.Add(this.ConnectProgressBar);
-            base.Controls.Add(this.UserLabel2);
+            base.Controls.Add(this.UserHintLabel);
             base.Controls.Add(this.Password);
             base.Controls.Add(this.Message);
             base.Controls.Add(this.ConnectBtn);
@@ -992,13 +992,13 @@ namespace WelraRex
         {
             this.m_iDefaultClientAreaW = 0x500;
             this.m_iDefaultClientAreaH = 800;
-            double num = ((double)iDeviceWidth) / ((double)iDeviceHeight);
-            double num2 = ((double)this.m_iDefaultClientAreaW) / ((double)this.m_iDefaultClientAreaH);
-            if (num > num2)
+            double deviceRatio = (double)iDeviceWidth / iDeviceHeight;
+            double defaultRatio = (double)this.m_iDefaultClientAreaW / this.m_iDefaultClientAreaH;
+            if (deviceRatio > defaultRatio)
             {
                 this.m_iDefaultClientAreaH = (this.m_iDefaultClientAreaW * iDeviceHeight) / iDeviceWidth;
             }
-            else if (num < num2)
+            else if (deviceRatio < defaultRatio)
             {
                 this.m_iDefaultClientAreaW = (iDeviceWidth * this.m_iDefaultClientAreaH) / iDeviceHeight;
             }
@@ -1066,8 +1066,8 @@ namespace WelraRex
             DbgTrace.TraceVerbose("MaximizedView, clientWidth={0}, clientHeigh={1}", new object[] { base.ClientSize.Width, base.ClientSize.Height });
             if (this.m_hWndStreaming != IntPtr.Zero)
             {
-                int num5 = PInvoke.SetWindowPos(this.m_hWndStreaming, IntPtr.Zero, 0, 0, base.ClientSize.Width, base.ClientSize.Height, 0x40);
-                DbgTrace.TraceAlways("Maximize video window, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", new object[] { 0, this.m_hWndStreaming, 0, base.ClientSize.Width, base.ClientSize.Height, num5 });
+                int iResizeResult = PInvoke.SetWindowPos(this.m_hWndStreaming, IntPtr.Zero, 0, 0, base.ClientSize.Width, base.ClientSize.Height, 0x40);
+                DbgTrace.TraceAlways("Maximize video window, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", new object[] { 0, this.m_hWndStreaming, 0, base.ClientSize.Width, base.ClientSize.Height, iResizeResult });
             }
         }
 
@@ -1076,8 +1076,8 @@ namespace WelraRex
             this.ScaleForm(this.m_iDefaultClientAreaW, this.m_iDefaultClientAreaH);
             if (this.m_hWndStreaming != IntPtr.Zero)
             {
-                int num5 = PInvoke.SetWindowPos(this.m_hWndStreaming, IntPtr.Zero, 0, 0, base.ClientSize.Width, base.ClientSize.Height, 0x40);
-                DbgTrace.TraceAlways("Maximize video window, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", new object[] { 0, this.m_hWndStreaming, 0, base.ClientSize.Width, base.ClientSize.Height, num5 });
+                int iResizeResult = PInvoke.SetWindowPos(this.m_hWndStreaming, IntPtr.Zero, 0, 0, base.ClientSize.Width, base.ClientSize.Height, 0x40);
+                DbgTrace.TraceAlways("Maximize video window, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", new object[] { 0, this.m_hWndStreaming, 0, base.ClientSize.Width, base.ClientSize.Height, iResizeResult });
             }
         }
 
@@ -1523,7 +1523,7 @@ namespace WelraRex
             return str;
         }
 
-        internal VMKClientTcp WmkClientTcp
+        internal VMKClientTcp VMKClientTcp
         {
             get
             {
@@ -1531,7 +1531,7 @@ namespace WelraRex
             }
         }
 
-        internal VMKClientUdp WmkClientUdp
+        internal VMKClientUdp VMKClientUdp
         {
             get
             {

@@ -59,11 +59,11 @@ namespace WelraRex
             }
         }
 
-        public static void StartHook(MainForm vmkForm, VMKClientBase vmkClientTcp)
+        public static void StartHook(MainForm vmkForm, VMKClientBase vmkClient)
         {
-            DbgTrace.TraceAlways("StartHook, mainForm={0}, wmkClientTcp={1}", vmkForm, vmkClientTcp);
+            DbgTrace.TraceAlways("StartHook, mainForm={0}, wmkClientTcp={1}", vmkForm, vmkClient);
             ms_vmkForm = vmkForm;
-            m_vmkClient = vmkClientTcp;
+            m_vmkClient = vmkClient;
 
             try
             {

@@ -25,7 +25,7 @@ namespace WelraRex
         private DownloaderClient _DownloaderClient;
         public event EventHandler<DownloadDoneEventArgs> OnDownloadDone;
         private object m_objSync = new object();
-        private int MaxDownLoadRetry = 10;
+        private int MaxDownloadRetry = 10;
         private int downloadRetry;
         private int RetryDelay = 2000; //2 seconds
 
@@ -82,7 +82,7 @@ namespace WelraRex
             return runUpgrade;
         }
 
-        public void UnabletoUpgrade()
+        public void UnableToUpgrade()
         {
             ClearUpgradeDirectory();
         }
@@ -166,7 +166,7 @@ namespace WelraRex
             {
                 if (e.Error != null)
                 {
-                    if (downloadRetry < (MaxDownLoadRetry + 1))
+                    if (downloadRetry < (MaxDownloadRetry + 1))
                     {
                         DbgTrace.TraceError("Download failed will retry the download again(retry count = {0}, but had a issue err={1}", downloadRetry, e.Error.ToString());
                         Thread.Sleep(RetryDelay);
@@ -175,7 +175,7 @@ namespace WelraRex
                     else
                     {
                         DbgTrace.TraceError("Unable to download latest setup file even with retrys  err={0}.", e.Error.ToString());
-                        UnabletoUpgrade(); //clear Upgrade folder.
+                        UnableToUpgrade(); //clear Upgrade folder.
                     }
                 }
                 else
@@ -207,11 +207,11 @@ namespace WelraRex
                         )
                     {
                         DbgTrace.TraceError("Unable to download Version File file [Cannot get to WebServer or Webserver return unknow issue]  err={0}.", e.Error.ToString());
-                        UnabletoUpgrade(); //clear Upgrade folder.                            
+                        UnableToUpgrade(); //clear Upgrade folder.                            
                     }
                     else
                     {                        
-                        if (downloadRetry < (MaxDownLoadRetry + 1))
+                        if (downloadRetry < (MaxDownloadRetry + 1))
                         {
                             DbgTrace.TraceError("Download Version file failed will retry the download again(retry count = {0}, but had a issue err={1}", downloadRetry, e.Error.ToString());
                             Thread.Sleep(RetryDelay);
@@ -220,7 +220,7 @@ namespace WelraRex
                         else
                         {
                             DbgTrace.TraceError("Unable to download Version File file even with retrys  err={0}.", e.Error.ToString());
-                            UnabletoUpgrade(); //clear Upgrade folder.
+                            UnableToUpgrade(); //clear Upgrade folder.
                         }
                     }
                 }
