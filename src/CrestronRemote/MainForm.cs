@@ -188,8 +188,7 @@ namespace WelraRex
 
         internal void AddEntryToAliasCombo(string strAlias, string strPrevAlias)
         {
-            GenericDelegate9 method = new GenericDelegate9(this.DoAddEntryToAliasCombo);
-            base.Invoke(method, new object[] { strAlias, strPrevAlias });
+            base.Invoke(new Action<string, string>(this.DoAddEntryToAliasCombo), strAlias, strPrevAlias);
         }
 
         private void AddHelpMenu(ref int iIndex)
@@ -290,8 +289,7 @@ namespace WelraRex
         {
             try
             {
-                GenericDelegate8 method = new GenericDelegate8(this.DoCloseMKClient);
-                base.Invoke(method);
+                base.Invoke(new MethodInvoker(this.DoCloseMKClient));
             }
             catch (Exception exception)
             {
@@ -303,8 +301,7 @@ namespace WelraRex
         {
             try
             {
-                GenericDelegate3 method = new GenericDelegate3(this.DoCloseStreamingClient);
-                base.Invoke(method);
+                base.Invoke(new MethodInvoker(this.DoCloseStreamingClient));
             }
             catch (Exception exception)
             {
@@ -1009,8 +1006,7 @@ namespace WelraRex
             try
             {
                 this.UpdateMenu();
-                GenericDelegate2 method = new GenericDelegate2(this.DoLaunchStreamingClient);
-                base.Invoke(method, new object[] { strToken, iPort, protocol });
+                base.Invoke(new Action<string, int, NetworkProtocol>(this.DoLaunchStreamingClient), strToken, iPort, protocol);
             }
             catch (Exception exception)
             {
@@ -1083,8 +1079,7 @@ namespace WelraRex
 
         internal void OnRightBtnRelease(int x, int y)
         {
-            GenericDelegate5 method = new GenericDelegate5(this.CreatePopupMenu);
-            base.Invoke(method, new object[] { x, y });
+            base.Invoke(new Action<int, int>(this.CreatePopupMenu), x, y);
         }
 
         private void OnAbout(object sender, EventArgs e)
@@ -1358,14 +1353,12 @@ namespace WelraRex
 
         internal void SetProductName(string strProductName)
         {
-            GenericDelegate7 method = new GenericDelegate7(this.DoSetProductName);
-            base.Invoke(method, new object[] { strProductName });
+            base.Invoke(new Action<string>(this.DoSetProductName), strProductName);
         }
 
         internal void SetRemoteDPDevice(string strDPDeviceName)
         {
-            GenericDelegate7 method = new GenericDelegate7(this.DoSetRemoteDPDevice);
-            base.Invoke(method, new object[] { strDPDeviceName });
+            base.Invoke(new Action<string>(this.DoSetRemoteDPDevice), strDPDeviceName);
         }
 
         private void SetupLanguageTranslator()
@@ -1399,8 +1392,7 @@ namespace WelraRex
         {
             try
             {
-                GenericDelegate1 method = new GenericDelegate1(this.DoShowConnectionControls);
-                base.Invoke(method, new object[] { bShow });
+                base.Invoke(new Action<bool>(this.DoShowConnectionControls), bShow);
             }
             catch (Exception exception)
             {
@@ -1412,8 +1404,7 @@ namespace WelraRex
         {
             try
             {
-                GenericDelegate4 method = new GenericDelegate4(this.DoShowStatusMessage);
-                base.Invoke(method, new object[] { bShow, msg, align, bShowProgressBar, bError });
+                base.Invoke(new Action<bool, string, System.Drawing.ContentAlignment, bool, bool>(this.DoShowStatusMessage), bShow, msg, align, bShowProgressBar, bError);
             }
             catch (Exception exception)
             {
@@ -1441,8 +1432,7 @@ namespace WelraRex
 
         internal void UpdateMenu()
         {
-            GenericDelegate3 method = new GenericDelegate3(this.DoUpdateMenu);
-            base.Invoke(method);
+            base.Invoke(new MethodInvoker(this.DoUpdateMenu));
         }
 
         internal void DoUpdateMenu()
@@ -1674,24 +1664,6 @@ namespace WelraRex
                 this._lastWindowState = value;
             }
         }
-
-        public delegate void GenericDelegate1(bool bShow);
-
-        public delegate void GenericDelegate2(string strValue, int iValue, NetworkProtocol protocol);
-
-        public delegate void GenericDelegate3();
-
-        public delegate void GenericDelegate4(bool bShow, string msg, System.Drawing.ContentAlignment align, bool bShowProgressBar, bool bError);
-
-        public delegate void GenericDelegate5(int x, int y);
-
-        public delegate void GenericDelegate6(List<string> list);
-
-        public delegate void GenericDelegate7(string str);
-
-        public delegate void GenericDelegate8();
-
-        public delegate void GenericDelegate9(string str1, string str2);
 
         public delegate void UpdateDelegate();
     }
