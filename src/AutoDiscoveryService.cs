@@ -75,7 +75,6 @@ namespace WelraRex
 			{
 				DbgTrace.TraceInformation("OnHostNameQueryResponse");
 				if (m_mainForm.VMKClientTcp != null) {
-					string s = (string)args.CustParam;
 					if ((args.Flag & 0x8000) == 0x8000) {
 						if (args.HostName == m_mainForm.DeviceList.SelDevice.Address || args.IpAddr.ToString() == m_mainForm.DeviceList.SelDevice.Address) {
 							if (m_mainForm.VMKClientTcp.TcpHidClient != null) {

@@ -122,8 +122,7 @@ namespace WelraRex
                     m_tcpHidClient.SendAuthenticateRequest(m_mainForm.DeviceList.SelDevice.User, m_mainForm.DeviceList.SelDevice.Password);
                     DbgTrace.TraceAlways("Sent authentication requestion");
 
-                    string strErrMsg = "";
-                    strErrMsg = m_mainForm.DeviceList.AddDevice(m_mainForm.DeviceList.SelDevice);
+                    string strErrMsg = m_mainForm.DeviceList.AddDevice(m_mainForm.DeviceList.SelDevice);
                     m_mainForm.AddEntryToAliasCombo(m_mainForm.DeviceList.SelDevice.AliasName, strErrMsg);
                 }
                 if (args.SocketEventType == SocketEventType.ConnectionFailed)

@@ -126,7 +126,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in AddCmdMenu, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in AddCmdMenu, err={0}", exception.Message);
             }
         }
 
@@ -148,7 +148,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in AddConnectionMenu, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in AddConnectionMenu, err={0}", exception.Message);
             }
         }
 
@@ -182,7 +182,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in AddDisplayMenu, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in AddDisplayMenu, err={0}", exception.Message);
             }
         }
 
@@ -209,7 +209,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in AddHelpMenu, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in AddHelpMenu, err={0}", exception.Message);
             }
         }
 
@@ -243,7 +243,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in AddLanguageMenu, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in AddLanguageMenu, err={0}", exception.Message);
             }
         }
 
@@ -265,7 +265,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in AddOptionsMenu, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in AddOptionsMenu, err={0}", exception.Message);
             }
         }
 
@@ -281,7 +281,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in Cancel_Click, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in Cancel_Click, err={0}", exception.Message);
             }
         }
 
@@ -293,7 +293,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in ShowConnectionControls, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in ShowConnectionControls, err={0}", exception.Message);
             }
         }
 
@@ -305,7 +305,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in ShowConnectionControls, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in ShowConnectionControls, err={0}", exception.Message);
             }
         }
 
@@ -345,7 +345,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in Connect_Click, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in Connect_Click, err={0}", exception.Message);
             }
         }
 
@@ -424,7 +424,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in DoAddEntryToAliasCombo, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in DoAddEntryToAliasCombo, err={0}", exception.Message);
             }
         }
 
@@ -437,7 +437,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in DoCloseStreamingClient, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in DoCloseStreamingClient, err={0}", exception.Message);
             }
         }
 
@@ -466,12 +466,12 @@ namespace WelraRex
                         this.m_streamingProc = null;
                         this.m_hWndStreaming = IntPtr.Zero;
                     }
-                    DbgTrace.TraceAlways("Closed Streaming client", new object[0]);
+                    DbgTrace.TraceAlways("Closed Streaming client");
                 }
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in DoCloseStreamingClient, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in DoCloseStreamingClient, err={0}", exception.Message);
             }
         }
 
@@ -499,7 +499,7 @@ namespace WelraRex
                     this.m_streamingProc.EnableRaisingEvents = true;
                     this.m_streamingProc.Exited += new EventHandler(this.OnStreamingClientExited);
                     bStarted = this.m_streamingProc.Start();
-                    DbgTrace.TraceAlways("Start streaming client = {0}, peerIP={1}, iPort={2}, result={3}", new object[] { this.m_streamingProc.StartInfo.FileName, this.m_deviceList.SelectedAddress, iPort, bStarted });
+                    DbgTrace.TraceAlways("Start streaming client = {0}, peerIP={1}, iPort={2}, result={3}", this.m_streamingProc.StartInfo.FileName, this.m_deviceList.SelectedAddress, iPort, bStarted);
                     if (bStarted)
                     {
                         this.ShowStatusMessage(false, null, System.Drawing.ContentAlignment.BottomCenter, false, false);
@@ -510,7 +510,7 @@ namespace WelraRex
                             Thread.Sleep(500);
                             PInvoke.EnumWindows(new PInvoke.EnumWindowsProc(this.EnumWindowsCallback), (IntPtr)this.m_streamingProc.Id);
                         }
-                        DbgTrace.TraceAlways("Hook up MK to streaming windows", new object[0]);
+                        DbgTrace.TraceAlways("Hook up MK to streaming windows");
                         VMKClientBase clientBase = this.m_vmkClientTcp;
                         if ((protocol & NetworkProtocol.UDP) == NetworkProtocol.UDP)
                         {
@@ -522,7 +522,7 @@ namespace WelraRex
                 }
                 catch (Exception exception)
                 {
-                    DbgTrace.TraceError("Exception in StartWin32Wnd, err={0}", new object[] { exception.Message });
+                    DbgTrace.TraceError("Exception in StartWin32Wnd, err={0}", exception.Message);
                 }
                 if (!bStarted)
                 {
@@ -535,13 +535,12 @@ namespace WelraRex
         {
             try
             {
-                string text1 = $"{this.m_strGenericTitle} - {strProductName}";
-                this.Text = text1;
+                this.Text = $"{this.m_strGenericTitle} - {strProductName}";
                 this.m_strConnectedProductName = strProductName;
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in , err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in , err={0}", exception.Message);
             }
         }
 
@@ -571,7 +570,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in , err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in , err={0}", exception.Message);
             }
         }
 
@@ -672,14 +671,14 @@ namespace WelraRex
                         this.m_hWndStreaming = hWnd;
                         int iSetParentResult = PInvoke.SetParent(this.m_hWndStreaming, base.Handle);
                         int iResizeResult = PInvoke.SetWindowPos(this.m_hWndStreaming, IntPtr.Zero, 0, 0, base.ClientSize.Width, base.ClientSize.Height, 0x40);
-                        DbgTrace.TraceAlways("SetAsStreamingWndParent, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", new object[] { iSetParentResult, this.m_hWndStreaming, lParam, base.ClientSize.Width, base.ClientSize.Height, iResizeResult });
+                        DbgTrace.TraceAlways("SetAsStreamingWndParent, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", iSetParentResult, this.m_hWndStreaming, lParam, base.ClientSize.Width, base.ClientSize.Height, iResizeResult);
                         return false;
                     }
                 }
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in , err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in , err={0}", exception.Message);
                 return false;
             }
             return true;
@@ -702,7 +701,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in , err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in , err={0}", exception.Message);
             }
         }
 
@@ -957,18 +956,18 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in , err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in , err={0}", exception.Message);
             }
         }
 
         private void InitUpgrade()
         {
-            DbgTrace.TraceAlways("Started check for upgrade", new object[0]);
+            DbgTrace.TraceAlways("Started check for upgrade");
             this.updateSoftwareDelegate = new UpdateDelegate(this.SetupUpgradeNotification);
             this.SetupLanguageTranslator();
             this.upgradeManager = new UpgradeManager();
             this.upgradeManager.OnDownloadDone += new EventHandler<DownloadDoneEventArgs>(this.upgradeManager_OnDownloadDone);
-            DbgTrace.TraceAlways("Will try to download upgrade version file", new object[0]);
+            DbgTrace.TraceAlways("Will try to download upgrade version file");
             Task.Factory.StartNew<bool>(() => this.upgradeManager.DownloadVersionDetails());
         }
 
@@ -981,7 +980,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in , err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in , err={0}", exception.Message);
             }
         }
 
@@ -1010,7 +1009,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in ShowConnectionControls, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in ShowConnectionControls, err={0}", exception.Message);
             }
         }
 
@@ -1030,7 +1029,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception on DownloadFileCompleted, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception on DownloadFileCompleted, err={0}", exception.Message);
             }
         }
 
@@ -1053,17 +1052,17 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in MainForm_Resize, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in MainForm_Resize, err={0}", exception.Message);
             }
         }
 
         private void MaximizedView()
         {
-            DbgTrace.TraceVerbose("MaximizedView, clientWidth={0}, clientHeigh={1}", new object[] { base.ClientSize.Width, base.ClientSize.Height });
+            DbgTrace.TraceVerbose("MaximizedView, clientWidth={0}, clientHeigh={1}", base.ClientSize.Width, base.ClientSize.Height);
             if (this.m_hWndStreaming != IntPtr.Zero)
             {
                 int iResizeResult = PInvoke.SetWindowPos(this.m_hWndStreaming, IntPtr.Zero, 0, 0, base.ClientSize.Width, base.ClientSize.Height, 0x40);
-                DbgTrace.TraceAlways("Maximize video window, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", new object[] { 0, this.m_hWndStreaming, 0, base.ClientSize.Width, base.ClientSize.Height, iResizeResult });
+                DbgTrace.TraceAlways("Maximize video window, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", 0, this.m_hWndStreaming, 0, base.ClientSize.Width, base.ClientSize.Height, iResizeResult);
             }
         }
 
@@ -1073,7 +1072,7 @@ namespace WelraRex
             if (this.m_hWndStreaming != IntPtr.Zero)
             {
                 int iResizeResult = PInvoke.SetWindowPos(this.m_hWndStreaming, IntPtr.Zero, 0, 0, base.ClientSize.Width, base.ClientSize.Height, 0x40);
-                DbgTrace.TraceAlways("Maximize video window, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", new object[] { 0, this.m_hWndStreaming, 0, base.ClientSize.Width, base.ClientSize.Height, iResizeResult });
+                DbgTrace.TraceAlways("Maximize video window, result={0}, streamHWnd={1}, procHandle={2}, streamingWidth={3}, streamingHeight={4}, resizeRes={5}", 0, this.m_hWndStreaming, 0, base.ClientSize.Width, base.ClientSize.Height, iResizeResult);
             }
         }
 
@@ -1102,7 +1101,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in OnAbout, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in OnAbout, err={0}", exception.Message);
             }
         }
 
@@ -1114,7 +1113,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in OnAliasSelected, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in OnAliasSelected, err={0}", exception.Message);
             }
         }
 
@@ -1126,7 +1125,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in OnAliasTextChanged, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in OnAliasTextChanged, err={0}", exception.Message);
             }
         }
 
@@ -1135,12 +1134,12 @@ namespace WelraRex
             try
             {
                 MenuItem item = sender as MenuItem;
-                DbgTrace.TraceInformation("Send cmd to server, cmd={0}", new object[] { item.Text });
+                DbgTrace.TraceInformation("Send cmd to server, cmd={0}", item.Text);
                 this.m_vmkClientTcp.TcpHidClient.SendRemoteCmd(2, item.Text);
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in OnCmd, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in OnCmd, err={0}", exception.Message);
             }
         }
 
@@ -1154,7 +1153,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in OnLanguage, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in OnLanguage, err={0}", exception.Message);
             }
         }
 
@@ -1175,7 +1174,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in OnDisplay, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in OnDisplay, err={0}", exception.Message);
             }
         }
 
@@ -1192,7 +1191,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in OnLanguage, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in OnLanguage, err={0}", exception.Message);
             }
         }
 
@@ -1218,7 +1217,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in OnLoaded, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in OnLoaded, err={0}", exception.Message);
             }
         }
 
@@ -1226,7 +1225,7 @@ namespace WelraRex
         {
             try
             {
-                DbgTrace.TraceAlways("Streaming client exited", new object[0]);
+                DbgTrace.TraceAlways("Streaming client exited");
                 MKHook.Dispose();
                 this.m_streamingProc = null;
                 this.m_hWndStreaming = IntPtr.Zero;
@@ -1247,7 +1246,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in , err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in , err={0}", exception.Message);
             }
         }
 
@@ -1268,7 +1267,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in , err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in , err={0}", exception.Message);
             }
         }
 
@@ -1289,7 +1288,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in SetLanguageList, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in SetLanguageList, err={0}", exception.Message);
             }
         }
 
@@ -1307,7 +1306,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in SetDisplayNameList, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in SetDisplayNameList, err={0}", exception.Message);
             }
         }
 
@@ -1323,7 +1322,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in SetLanguageList, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in SetLanguageList, err={0}", exception.Message);
             }
         }
 
@@ -1347,7 +1346,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in , err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in , err={0}", exception.Message);
             }
         }
 
@@ -1384,7 +1383,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in SetupUpgradeNotification, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in SetupUpgradeNotification, err={0}", exception.Message);
             }
         }
 
@@ -1396,7 +1395,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in ShowConnectionControls, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in ShowConnectionControls, err={0}", exception.Message);
             }
         }
 
@@ -1408,7 +1407,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in ShowStatusMessage, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in ShowStatusMessage, err={0}", exception.Message);
             }
         }
 
@@ -1426,7 +1425,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in UpdateConnectionControls, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in UpdateConnectionControls, err={0}", exception.Message);
             }
         }
 
@@ -1449,7 +1448,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in DoUpdateMenu, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in DoUpdateMenu, err={0}", exception.Message);
             }
         }
 
@@ -1469,7 +1468,7 @@ namespace WelraRex
             }
             else
             {
-                DbgTrace.TraceAlways("Error -> updateSoftwareDelegate == null", new object[0]);
+                DbgTrace.TraceAlways("Error -> updateSoftwareDelegate == null");
             }
         }
 
@@ -1484,7 +1483,7 @@ namespace WelraRex
             {
                 System.Drawing.Point point = new System.Drawing.Point(m.LParam.ToInt32() & 0xffff, m.LParam.ToInt32() >> 0x10);
                 PInvoke.ScreenToClient(base.Handle, ref point);
-                DbgTrace.TraceVerbose("WM_NCRBUTTONDOWN, x={0}, y={1}", new object[] { point.X, point.Y });
+                DbgTrace.TraceVerbose("WM_NCRBUTTONDOWN, x={0}, y={1}", point.X, point.Y);
                 this.CreatePopupMenu(point.X, point.Y);
                 return;
             }
@@ -1494,10 +1493,10 @@ namespace WelraRex
                 this.m_iTouchAreaTop = this.HiWord(m.WParam.ToInt32());
                 int iRight = LoWord(m.LParam.ToInt32());
                 int iBottom = this.HiWord(m.LParam.ToInt32());
-                DbgTrace.TraceVerbose("WM_USER+100 msg, L={0}, T={1}, R={2}, B={3}", new object[] { this.m_iTouchAreaLeft, this.m_iTouchAreaTop, iRight, iBottom });
+                DbgTrace.TraceVerbose("WM_USER+100 msg, L={0}, T={1}, R={2}, B={3}", this.m_iTouchAreaLeft, this.m_iTouchAreaTop, iRight, iBottom);
                 this.m_iTouchAreaW = iRight - this.m_iTouchAreaLeft;
                 this.m_iTouchAreaH = iBottom - this.m_iTouchAreaTop;
-                DbgTrace.TraceVerbose("WM_USER+100 msg, Left={0}, Top={1}, Right={2}, Bottom={3}, touchW={4}, touchH={5}", new object[] { this.m_iTouchAreaLeft, this.m_iTouchAreaTop, iRight, iBottom, this.m_iTouchAreaW, this.m_iTouchAreaH });
+                DbgTrace.TraceVerbose("WM_USER+100 msg, Left={0}, Top={1}, Right={2}, Bottom={3}, touchW={4}, touchH={5}", this.m_iTouchAreaLeft, this.m_iTouchAreaTop, iRight, iBottom, this.m_iTouchAreaW, this.m_iTouchAreaH);
                 return;
             }
             base.WndProc(ref m);

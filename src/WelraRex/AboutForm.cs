@@ -58,7 +58,7 @@ namespace WelraRex
             }
             catch (Exception exception)
             {
-                DbgTrace.TraceError("Exception in AboutForm.OnFormClosing, err={0}", new object[] { exception.Message });
+                DbgTrace.TraceError("Exception in AboutForm.OnFormClosing, err={0}", exception.Message);
             }
             base.OnFormClosing(e);
         }

@@ -90,7 +90,7 @@ namespace WelraRex
 
         public void ClearUpgradeDirectory()
         {
-            string[] filePaths = Directory.GetFiles(@ApplicationDir);
+            string[] filePaths = Directory.GetFiles(ApplicationDir);
             foreach (string file in filePaths)
             {
                 System.IO.File.Delete(file);
@@ -136,8 +136,7 @@ namespace WelraRex
             }
 
 
-            bool ret = this._DownloaderClient.HttpDownload(this.UpgradeServerURL, this.UpgradeFile, ApplicationDir + "\\" + UpgradeFile, this.DownloadFileCompleted,null);
-            return ret;
+            return this._DownloaderClient.HttpDownload(this.UpgradeServerURL, this.UpgradeFile, ApplicationDir + "\\" + UpgradeFile, this.DownloadFileCompleted,null);
         }
 
         /// <summary>
