@@ -37,7 +37,7 @@ namespace WelraRex
 			try
 			{
 				m_selDevice = new Device();
-				m_selDevice.User = "Administrator";
+				m_selDevice.User = VMKClientDef.Administrator;
 				m_selDevice.Port = 49500;
 				string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 				appData += "\\Crestron\\Crestron Remote";
@@ -82,7 +82,7 @@ namespace WelraRex
 								string strPort = jsonDevice.Port;
 								if (string.IsNullOrEmpty(strPort))
 								{
-									dev.Port = GetRegistrySetting("CRPort", 49500);
+									dev.Port = GetRegistrySetting(VMKClientDef.PortRegValue, 49500);
 								}
 								else 
 								{
@@ -285,7 +285,7 @@ namespace WelraRex
 			RegistryKey rk = null;
 			try
 			{
-				rk = Registry.LocalMachine.OpenSubKey("Software\\Crestron Electronics inc.\\CrestronRemote");
+				rk = Registry.LocalMachine.OpenSubKey(VMKClientDef.CrestronRemoteRegKey);
 				if (rk != null)
 				{
 					iVal = (int)rk.GetValue(strName, iDefault);

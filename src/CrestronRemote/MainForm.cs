@@ -42,8 +42,8 @@ namespace WelraRex
         private TextBox IPAddr;
         private string m_strVersion = "";
         private string m_strLanguage = "en-US";
-        private int m_iDefaultClientAreaW = 0x500;
-        private int m_iDefaultClientAreaH = 800;
+        private int m_iDefaultClientAreaW = VMKClientDef.ClientAreaWidth;
+        private int m_iDefaultClientAreaH = VMKClientDef.ClientAreaHeight;
         private IntPtr m_hWndStreaming = IntPtr.Zero;
         private DisplayDeviceInfo m_selectedDeviceInfo;
         private ulong m_iCapability;
@@ -327,7 +327,7 @@ namespace WelraRex
                 if (string.IsNullOrEmpty(this.IPAddr.Text))
                 {
                     this.ShowConnectionControls(true);
-                    this.ShowStatusMessage(true, "Invalid Address! Please enter a valid address and try again", System.Drawing.ContentAlignment.BottomCenter, false, true);
+                    this.ShowStatusMessage(true, VMKClientDef.Msg_InvalidIPAddress, System.Drawing.ContentAlignment.BottomCenter, false, true);
                 }
                 else
                 {
@@ -338,7 +338,7 @@ namespace WelraRex
                     this.SetLogFilePath(this.AliasCombo.Text);
                     this.m_deviceList.SetSelDeviceProps(this.AliasCombo.Text, this.IPAddr.Text, Convert.ToInt32(this.Port.Text), this.UserID.Text, this.Password.Text);
                     this.ShowConnectionControls(false);
-                    this.DoShowStatusMessage(true, "Connecting... Please wait...", System.Drawing.ContentAlignment.MiddleCenter, true, false);
+                    this.DoShowStatusMessage(true, VMKClientDef.Msg_Connecting, System.Drawing.ContentAlignment.MiddleCenter, true, false);
                     base.Update();
                     this.m_vmkClientTcp.Initialize(this.m_deviceList.SelDevice.Port, this.m_deviceList.SelDevice.Address);
                 }
@@ -447,7 +447,7 @@ namespace WelraRex
             {
                 if (this.m_streamingProc != null)
                 {
-                    PInvoke.PostMessage(this.m_hWndStreaming, 0x10, 0, 0);
+                    PInvoke.PostMessage(this.m_hWndStreaming, PInvoke.Messages.WM_CLOSE, 0, 0);
                     for (int i = 10; i > 0; i--)
                     {
                         if (this.m_streamingProc == null)
@@ -483,7 +483,7 @@ namespace WelraRex
                 try
                 {
                     this.m_streamingProc = new Process();
-                    this.m_streamingProc.StartInfo.FileName = "CSClient.exe";
+                    this.m_streamingProc.StartInfo.FileName = VMKClientDef.Streaming_App_Exe;
                     this.m_streamingProc.StartInfo.WorkingDirectory = Application.StartupPath;
                     string strPeerAddress = string.Empty;
                     if (this.AutoDiscoveryService.AutoDiscoveredIp != null)
@@ -666,7 +666,7 @@ namespace WelraRex
                 {
                     StringBuilder lpString = new StringBuilder(0x100);
                     int iTextLength = PInvoke.GetWindowText(hWnd, lpString, 0x100);
-                    if (string.Compare(lpString.ToString(0, iTextLength), "CSClient", true) == 0)
+                    if (string.Compare(lpString.ToString(0, iTextLength), VMKClientDef.Streaming_App_Window_Title, true) == 0)
                     {
                         this.m_hWndStreaming = hWnd;
                         int iSetParentResult = PInvoke.SetParent(this.m_hWndStreaming, base.Handle);
@@ -946,7 +946,7 @@ namespace WelraRex
             try
             {
                 this.m_helpMenu = new MenuItem("Help");
-                this.m_cmdMenu = new MenuItem("Command");
+                this.m_cmdMenu = new MenuItem(VMKClientDef.MenuItem_Command);
                 this.m_dpMenu = new MenuItem("Display");
                 this.m_langMenu = new MenuItem("Language");
                 this.m_connMenu = new MenuItem("Connection");
@@ -986,8 +986,8 @@ namespace WelraRex
 
         private void AdjustDefaultClientArea(int iDeviceWidth, int iDeviceHeight)
         {
-            this.m_iDefaultClientAreaW = 0x500;
-            this.m_iDefaultClientAreaH = 800;
+            this.m_iDefaultClientAreaW = VMKClientDef.ClientAreaWidth;
+            this.m_iDefaultClientAreaH = VMKClientDef.ClientAreaHeight;
             double deviceRatio = (double)iDeviceWidth / iDeviceHeight;
             double defaultRatio = (double)this.m_iDefaultClientAreaW / this.m_iDefaultClientAreaH;
             if (deviceRatio > defaultRatio)
@@ -1203,7 +1203,7 @@ namespace WelraRex
                 this.m_strVersion = versionInfo.FileVersion;
                 this.CopyRight.Text = $"© {this.CopyRight.Text}";
                 DbgTrace.InitLogSessionHead();
-                DbgTrace.InitLogLevelSettings(@"Software\Crestron Electronics inc.\CrestronRemote", "CRLog");
+                DbgTrace.InitLogLevelSettings(VMKClientDef.CrestronRemoteRegKey, "CRLog");
                 this.InitDeviceList();
                 this.InitUserSettings();
                 this.ShowConnectionControls(true);
