@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -60,6 +61,8 @@ namespace WelraRex.Tests
 		public void AboutOpensCentredFromTheHelpMenuAndTheMenuBarPopup()
 		{
 			using (TestApp app = new TestApp()) {
+				Point placed = Point.Empty;  // the window manager may still move MainForm after it is shown
+				TestApp.WaitUntil(() => { Point before = placed; Thread.Sleep(1000); placed = app.UI(() => app.Form.Location); return before == placed; });
 				app.UI(() => app.MenuItem("Help", "About").PerformClick());
 				AboutForm about = app.Field<AboutForm>("m_aboutForm");
 				Assert.True(app.UI(() => about.Visible));
